@@ -582,8 +582,8 @@ namespace EstatisticaFaltas
 				});
 			}
 
-			// A vocational series whose label matches adds its per-type counts to the regular one.
-			// Any other series is appended as a new entry.
+			// A vocational series whose label matches adds its per-type counts and its total to the
+			// regular one. Any other series is appended as a new entry.
 			if (ApplicationHelper.GetFromApplication().Config.TemProfissional)
 			{
 				var create = DataService.GetDataSourceGraficoProfissional(anoL, anos, turmas, disciplinas, alunos, professores, tiposFalta, ordenacaoDesc, allData, inicio, fim);
@@ -608,6 +608,7 @@ namespace EstatisticaFaltas
 							d.DicValues["FM"] += ds.DicValues["FM"];
 						if (tiposFalta.Contains(Info.TipoFalta.TPC))
 							d.DicValues["TPC"] += ds.DicValues["TPC"];
+						d.Total += ds.Total;
 					}
 					else
 						g.Valores.Add(ds);
@@ -901,6 +902,7 @@ namespace EstatisticaFaltas
 							d.DicValues["FM"] += ds.DicValues["FM"];
 						if (tiposFalta.Contains(Info.TipoFalta.TPC))
 							d.DicValues["TPC"] += ds.DicValues["TPC"];
+						d.Total += ds.Total;
 					}
 					else
 						g.Valores.Add(ds);
@@ -1105,6 +1107,7 @@ namespace EstatisticaFaltas
 							d.DicValues["FM"] += ds.DicValues["FM"];
 						if (tiposFalta.Contains(Info.TipoFalta.TPC))
 							d.DicValues["TPC"] += ds.DicValues["TPC"];
+						d.Total += ds.Total;
 					}
 					else
 						g.Valores.Add(ds);
@@ -1302,6 +1305,7 @@ namespace EstatisticaFaltas
 							d.DicValues["FM"] += ds.DicValues["FM"];
 						if (tiposFalta.Contains(Info.TipoFalta.TPC))
 							d.DicValues["TPC"] += ds.DicValues["TPC"];
+						d.Total += ds.Total;
 					}
 					else
 						g.Valores.Add(ds);
@@ -1519,6 +1523,7 @@ namespace EstatisticaFaltas
 							d.DicValues["FM"] += ds.DicValues["FM"];
 						if (tiposFalta.Contains(Info.TipoFalta.TPC))
 							d.DicValues["TPC"] += ds.DicValues["TPC"];
+						d.Total += ds.Total;
 					}
 					else
 						g.Valores.Add(ds);
@@ -1728,6 +1733,7 @@ namespace EstatisticaFaltas
 							d.DicValues["FM"] += ds.DicValues["FM"];
 						if (tiposFalta.Contains(Info.TipoFalta.TPC))
 							d.DicValues["TPC"] += ds.DicValues["TPC"];
+						d.Total += ds.Total;
 					}
 					else
 						g.Valores.Add(ds);

@@ -100,7 +100,7 @@ namespace EstatisticaFaltas.Tests
 		{
 			var g = DataService.GetDataSourceGrafico(2025, false, false, true, false, false, Todos, true, true, Inicio, Fim);
 
-			Assert.Equal(new[] { "Português", "Matemática", "Programação" }, g.Valores.Select(x => x.SerieName));
+			Assert.Equal(new[] { ("Português", 6), ("Matemática", 6), ("Programação", 1) }, Series(g));
 			Assert.Equal(new Dictionary<string, double> { ["FI"] = 4, ["FJ"] = 0, ["FP"] = 0, ["FD"] = 1, ["FM"] = 1, ["TPC"] = 0 }, g.Valores[1].DicValues);
 			Assert.Equal((1, 1.0), (g.Valores[2].Total, g.Valores[2].DicValues["FI"]));
 		}
@@ -111,7 +111,7 @@ namespace EstatisticaFaltas.Tests
 			var g = DataService.GetAnoComMaisFaltas(2025, new List<DataService.Info.TipoFalta> { FI, FD }, true, true, Inicio, Fim);
 
 			var ano = Assert.Single(g.Valores);
-			Assert.Equal("7º ano", ano.SerieName);
+			Assert.Equal(("7º ano", 6), (ano.SerieName, ano.Total));
 			Assert.Equal(new Dictionary<string, double> { ["FI"] = 5, ["FD"] = 1 }, ano.DicValues);
 		}
 
@@ -129,7 +129,7 @@ namespace EstatisticaFaltas.Tests
 		{
 			var g = DataService.GetDisciplinasComMaisFaltas(2025, Todos, true, true, Inicio, Fim);
 
-			Assert.Equal(new[] { "Português", "Matemática", "Programação" }, g.Valores.Select(x => x.SerieName));
+			Assert.Equal(new[] { ("Português", 6), ("Matemática", 6), ("Programação", 1) }, Series(g));
 			Assert.Equal((4.0, 4.0), (g.Valores[0].DicValues["FP"], g.Valores[1].DicValues["FI"]));
 		}
 
@@ -161,9 +161,8 @@ namespace EstatisticaFaltas.Tests
 		{
 			var g = DataService.GetProfessoresComMaisFaltas(2025, Todos, true, true, Inicio, Fim);
 
-			Assert.Equal(new[] { "Marta Reis", "Rui Sousa", "Sara Nunes" }, g.Valores.Select(x => x.SerieName));
+			Assert.Equal(new[] { ("Marta Reis", 8), ("Rui Sousa", 4), ("Sara Nunes", 1) }, Series(g));
 			Assert.Equal((2.0, 4.0), (g.Valores[0].DicValues["FI"], g.Valores[0].DicValues["FP"]));
-			Assert.Equal((4, 1), (g.Valores[1].Total, g.Valores[2].Total));
 		}
 
 		[Fact]
