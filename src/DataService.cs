@@ -390,9 +390,7 @@ namespace EstatisticaFaltas
 						// The 10000 offset is the same as in GetDisciplinas, so unmatched
 						// vocational subjects stay apart from regular ids.
 						x.IdDisciplina = discIds.Try(x.Disciplina, x.IdDisciplina + 10000);
-						// Ano keeps the full year name here, while Turma drops " ano", unlike the
-						// regular rows above.
-						x.Ano = dAnos[x.IdAno];
+						x.Ano = dAnos[x.IdAno].Replace(" ano", "");
 						x.Turma = dAnos[x.IdAno].Replace(" ano", "") + " " + x.Turma;
 						x.App = AppItem.Profissional;
 					});

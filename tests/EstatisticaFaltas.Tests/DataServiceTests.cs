@@ -75,11 +75,11 @@ namespace EstatisticaFaltas.Tests
 			// Rui and Sara were both present at the regular lesson: the lowest presence is Rui's.
 			Assert.Equal(new[]
 			{
-				(AppItem.EnsinoBasico, "Rui Sousa", 1, "7º A"),
-				(AppItem.EnsinoBasico, "Rui Sousa", 1, "7º A"),
-				(AppItem.Profissional, "Marta Reis", 1, "7º TI"),
-				(AppItem.Profissional, "Sara Nunes", 10006, "7º TI")
-			}, lista.Select(x => (x.App, x.Docente, x.IdDisciplina, x.Turma)).OrderBy(x => x.App).ThenBy(x => x.IdDisciplina));
+				(AppItem.EnsinoBasico, "Rui Sousa", 1, "7º", "7º A"),
+				(AppItem.EnsinoBasico, "Rui Sousa", 1, "7º", "7º A"),
+				(AppItem.Profissional, "Marta Reis", 1, "7º", "7º TI"),
+				(AppItem.Profissional, "Sara Nunes", 10006, "7º", "7º TI")
+			}, lista.Select(x => (x.App, x.Docente, x.IdDisciplina, x.Ano, x.Turma)).OrderBy(x => x.App).ThenBy(x => x.IdDisciplina));
 		}
 
 		[Fact]
