@@ -32,7 +32,7 @@ namespace EstatisticaFaltas.Tests
 			Assert.Equal((101, "Ana Silva", "7º", "7º A", "Matemática", 1, "08:15", "09:05", new DateTime(2025, 10, 8)),
 				(f.Processo, f.Aluno, f.Ano, f.Turma, f.Disciplina, f.IdDisciplina, f.HoraInicio, f.HoraFim, f.DataFalta));
 			var v = lista.Single(x => x.App == AppItem.Profissional && x.HoraInicio == "09:05");
-			Assert.Equal((103, "Carla Dias", "7º TI", "Matemática", FI, "09:55", "M1", "Funções", new DateTime(2025, 10, 8)),
+			Assert.Equal((103, "Carla Dias", "7º A", "Matemática", FI, "09:55", "M1", "Funções", new DateTime(2025, 10, 8)),
 				(v.Processo, v.Aluno, v.Turma, v.Disciplina, v.Tipo, v.HoraFim, v.CodigoModulo, v.DesignacaoModulo, v.DataFalta));
 		}
 
@@ -60,9 +60,9 @@ namespace EstatisticaFaltas.Tests
 		public void Dates_bound_whole_days_both_included_and_other_school_years_are_left_out()
 		{
 			var dia = new DateTime(2025, 10, 6, 23, 0, 0);
-			Assert.Equal(new[] { 101, 102 }, DataService.GetDisciplinas(dia, dia, 2025).Select(x => x.Processo).OrderBy(x => x));
+			Assert.Equal(new[] { 101, 103 }, DataService.GetDisciplinas(dia, dia, 2025).Select(x => x.Processo).OrderBy(x => x));
 
-			// Bruno's absence of 2025-10-07 is in a class of 2024.
+			// Carla's absence of 2025-10-07 is in a class of 2024.
 			dia = new DateTime(2025, 10, 7, 12, 0, 0);
 			Assert.Equal("Português", Assert.Single(DataService.GetDisciplinas(dia, dia, 2025)).Disciplina);
 		}
@@ -77,8 +77,8 @@ namespace EstatisticaFaltas.Tests
 			{
 				(AppItem.EnsinoBasico, "Rui Sousa", 1, "7º", "7º A"),
 				(AppItem.EnsinoBasico, "Rui Sousa", 1, "7º", "7º A"),
-				(AppItem.Profissional, "Marta Reis", 1, "7º", "7º TI"),
-				(AppItem.Profissional, "Sara Nunes", 10006, "7º", "7º TI")
+				(AppItem.Profissional, "Marta Reis", 1, "7º", "7º A"),
+				(AppItem.Profissional, "Sara Nunes", 10006, "7º", "7º A")
 			}, lista.Select(x => (x.App, x.Docente, x.IdDisciplina, x.Ano, x.Turma)).OrderBy(x => x.App).ThenBy(x => x.IdDisciplina));
 		}
 
@@ -91,8 +91,8 @@ namespace EstatisticaFaltas.Tests
 			Assert.Equal(9, series.Count);
 			Assert.Equal((2, 1.0), (series["7º ano A Matemática Ana Silva Rui Sousa"].Total, series["7º ano A Matemática Ana Silva Rui Sousa"].DicValues["FM"]));
 			Assert.Equal(1, series["7º ano A Português Gil Vaz Marta Reis"].Total);
-			Assert.Equal(2, series["7º ano TI Matemática Carla Dias Marta Reis"].Total);
-			Assert.Equal(1, series["7º ano TI Programação Carla Dias Sara Nunes"].Total);
+			Assert.Equal(2, series["7º ano A Matemática Carla Dias Marta Reis"].Total);
+			Assert.Equal(1, series["7º ano A Programação Carla Dias Sara Nunes"].Total);
 		}
 
 		[Fact]
@@ -120,8 +120,9 @@ namespace EstatisticaFaltas.Tests
 		{
 			var g = DataService.GetTurmasComMaisFaltas(2025, new List<DataService.Info.TipoFalta> { FI, FD }, true, true, Inicio, Fim);
 
-			Assert.Equal(new[] { ("7º ano A", 3), ("7º ano TI", 3) }, Series(g));
-			Assert.Equal(new Dictionary<string, double> { ["FI"] = 3, ["FD"] = 0 }, g.Valores[1].DicValues);
+			var turma = Assert.Single(g.Valores);
+			Assert.Equal(("7º ano A", 6), (turma.SerieName, turma.Total));
+			Assert.Equal(new Dictionary<string, double> { ["FI"] = 5, ["FD"] = 1 }, turma.DicValues);
 		}
 
 		[Fact]
@@ -138,20 +139,20 @@ namespace EstatisticaFaltas.Tests
 		{
 			var g = DataService.GetAlunosComMaisFaltas(2025, Todos, true, true, Inicio, Fim);
 
-			Assert.Equal(7, g.Valores.Count);
-			Assert.Equal(new[] { ("Ana Silva", 4), ("Carla Dias", 3), ("Bruno Costa", 2) }, Series(g).Take(3));
-			Assert.Equal(3, g.Valores[1].DicValues["FI"]);
+			Assert.Equal(6, g.Valores.Count);
+			Assert.Equal(new[] { ("Carla Dias", 5), ("Ana Silva", 4) }, Series(g).Take(2));
+			Assert.Equal((4.0, 1.0), (g.Valores[0].DicValues["FI"], g.Valores[0].DicValues["FD"]));
 		}
 
 		[Fact]
 		public void Rankings_order_by_Todas_both_ways_and_keep_five_without_allData()
 		{
 			var g = DataService.GetAlunosComMaisFaltas(2025, Todos, true, false, Inicio, Fim);
-			Assert.Equal(new[] { 4, 3, 2, 1, 1 }, g.Valores.Select(x => x.Total));
+			Assert.Equal(new[] { 5, 4, 1, 1, 1 }, g.Valores.Select(x => x.Total));
 
 			g = DataService.GetAlunosComMaisFaltas(2025, Todos, false, false, Inicio, Fim);
-			Assert.Equal(new[] { 1, 1, 1, 1, 2 }, g.Valores.Select(x => x.Total));
-			Assert.Equal("Bruno Costa", g.Valores[4].SerieName);
+			Assert.Equal(new[] { 1, 1, 1, 1, 5 }, g.Valores.Select(x => x.Total));
+			Assert.Equal("Carla Dias", g.Valores[4].SerieName);
 
 			Assert.Equal(5, DataService.GetDataSourceGrafico(2025, false, true, true, true, true, Todos, true, false, Inicio, Fim).Valores.Count);
 		}
@@ -187,7 +188,7 @@ namespace EstatisticaFaltas.Tests
 			{
 				Assert.All(DataService.GetDisciplinas(Inicio, Fim, 2025), x => Assert.Equal(AppItem.EnsinoBasico, x.App));
 				Assert.Equal(2, DataService.GetDocentes(Inicio, Fim, 2025).Count);
-				Assert.DoesNotContain("Carla Dias", DataService.GetAlunosComMaisFaltas(2025, Todos, true, true, Inicio, Fim).Valores.Select(x => x.SerieName));
+				Assert.Equal(2, DataService.GetAlunosComMaisFaltas(2025, Todos, true, true, Inicio, Fim).Valores.Single(x => x.SerieName == "Carla Dias").Total);
 			}
 			finally
 			{

@@ -11,10 +11,10 @@ namespace EstatisticaFaltas.Tests
 	/// A school's three databases, made from sql/ in a temporary folder, with the rows below, and
 	/// the library pointed at them through the stand-in, as the example's start does.
 	///
-	/// School year 2025, class 7º A (regular) and 7º TI (vocational). Regular absences from
-	/// 2025-10-06 to 2025-10-10: Ana 4 (Matemática FI, FM; Português FJ, TPC), Bruno 2 (Matemática
-	/// FI, FD), Duarte, Eva, Filipe and Gil 1 each (Português FP); outside: Ana on 10-05 and 10-11,
-	/// Bruno in class 7º B of 2024. Rui teaches Matemática, Marta Português. Vocational: Carla,
+	/// School year 2025, class 7º A in both parts. Regular absences from 2025-10-06 to 2025-10-10:
+	/// Ana 4 (Matemática FI, FM; Português FJ, TPC), Carla 2 (Matemática FI, FD), Duarte, Eva, Filipe
+	/// and Gil 1 each (Português FP); outside: Ana on 10-05 and 10-11, Carla in class 7º B of 2024.
+	/// Rui teaches Matemática, Marta Português. Vocational: Carla,
 	/// Matemática on 10-08 (two FI time slots, Marta) and Programação on 10-09 (one FI, Sara), the
 	/// latter with a recovery measure (RJ 1, RI 2) and a corrective one (RJ 3, RI 0).
 	/// </summary>
@@ -25,7 +25,7 @@ namespace EstatisticaFaltas.Tests
 
 		const string DataEnsino = @"
 insert into D_NomeAnoEscolar values (7, '7º ano');
-insert into I_IdentAluno values (1, 101, 'Ana Silva'), (2, 102, 'Bruno Costa'), (3, 103, 'Carla Dias'),
+insert into I_IdentAluno values (1, 101, 'Ana Silva'), (3, 103, 'Carla Dias'),
 	(4, 104, 'Duarte Lima'), (5, 105, 'Eva Mota'), (6, 106, 'Filipe Sá'), (7, 107, 'Gil Vaz');
 insert into D_Professor values (1, 'Rui Sousa'), (2, 'Marta Reis'), (3, 'Sara Nunes');";
 
@@ -35,7 +35,7 @@ insert into C_Disciplina values (1, 'Matemática'), (2, 'Português');
 insert into C_MatrizCurricular values (1, 1), (2, 2);
 insert into M_OfertaCurricular values (1, 1, 1), (2, 1, 2), (3, 2, 1);
 insert into M_OfertaTurno values (1, 1), (2, 2), (3, 3);
-insert into M_Matricula values (1, 1), (2, 2), (4, 4), (5, 5), (6, 6), (7, 7);
+insert into M_Matricula values (1, 1), (2, 3), (4, 4), (5, 5), (6, 6), (7, 7);
 insert into M_LinhaMatricula values (1, 1, 1), (2, 2, 1), (3, 1, 2), (4, 2, 4), (5, 2, 5), (6, 2, 6), (7, 2, 7), (8, 3, 2);
 insert into M_MatriculaFalta values
 	(1, 1, 1, '2025-10-06 00:00:00', '08:15', '09:05'), (2, 2, 4, '2025-10-07 00:00:00', '10:00', '10:50'),
@@ -50,7 +50,7 @@ insert into P_ProfessorPresenteSumario values (5, 1, 1), (6, 1, 3);
 insert into M_OfertaProfessor values (1, 1), (2, 2);";
 
 		const string Profissional = @"
-insert into M_Turma values (1, 'TI', 7, 2025);
+insert into M_Turma values (1, 'A', 7, 2025);
 insert into C_Disciplina values (5, 'Matemática'), (6, 'Programação');
 insert into C_MatrizCurricular values (1, 5), (2, 6);
 insert into C_DistribuicaoCurricular values (1, 1), (2, 2);
