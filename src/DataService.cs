@@ -420,9 +420,9 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.Flexivel;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			// An empty selection would make the Todas sum "()", which is invalid SQL. An empty
-			// chart is returned first.
-			if (!tiposFalta.Any())
+			// A selection with no counted type (none, or only RJ/RI, which no column counts) would
+			// make the Todas sum "()", which is invalid SQL. An empty chart is returned first.
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> select = new List<string>();
@@ -638,7 +638,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.Flexivel;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> select = new List<string>();
@@ -807,7 +807,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.AnosComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -929,7 +929,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.AnosComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1014,7 +1014,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.TurmasComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1134,7 +1134,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.TurmasComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1217,7 +1217,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.DisciplinasComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1333,7 +1333,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.DisciplinasComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1418,7 +1418,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.AlunosComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1550,7 +1550,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.AlunosComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1637,7 +1637,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.ProfessoresComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();
@@ -1761,7 +1761,7 @@ namespace EstatisticaFaltas
 			g.TipoGrafico = GraphInfo.Tipo.ProfessoresComMaisFaltas;
 			g.Valores = new List<GraphInfo.DataSource>();
 
-			if (!tiposFalta.Any())
+			if (!tiposFalta.Any(x => x != Info.TipoFalta.RJ && x != Info.TipoFalta.RI))
 				return g;
 
 			List<string> column = new List<string>();

@@ -167,16 +167,18 @@ namespace EstatisticaFaltas.Tests
 		}
 
 		[Fact]
-		public void No_absence_type_gives_empty_charts()
+		public void No_counted_absence_type_gives_empty_charts()
 		{
-			var nenhum = new List<DataService.Info.TipoFalta>();
-
-			Assert.Empty(DataService.GetDataSourceGrafico(2025, true, true, true, true, true, nenhum, true, true, Inicio, Fim).Valores);
-			Assert.Empty(DataService.GetAnoComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
-			Assert.Empty(DataService.GetTurmasComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
-			Assert.Empty(DataService.GetDisciplinasComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
-			Assert.Empty(DataService.GetAlunosComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
-			Assert.Empty(DataService.GetProfessoresComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
+			// RJ and RI have no count column, so alone they count nothing, as no type does.
+			foreach (var nenhum in new[] { new List<DataService.Info.TipoFalta>(), new List<DataService.Info.TipoFalta> { RJ, RI } })
+			{
+				Assert.Empty(DataService.GetDataSourceGrafico(2025, true, true, true, true, true, nenhum, true, true, Inicio, Fim).Valores);
+				Assert.Empty(DataService.GetAnoComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
+				Assert.Empty(DataService.GetTurmasComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
+				Assert.Empty(DataService.GetDisciplinasComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
+				Assert.Empty(DataService.GetAlunosComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
+				Assert.Empty(DataService.GetProfessoresComMaisFaltas(2025, nenhum, true, true, Inicio, Fim).Valores);
+			}
 		}
 
 		[Fact]
